@@ -108,9 +108,13 @@ namespace AppServer
             return ((object[])this.Data("SELECT COUNT(*) FROM " + Table(ProviderName), null)[0])[0];
         }
 
+        /// <summary>
+        /// The contract gives this operation no known types, so the names go back as one string,
+        /// separated by commas.
+        /// </summary>
         public object AS_GetProviderNames()
         {
-            return Data("SELECT name FROM sqlite_master WHERE type = 'table'", null).Select(r => ((object[])r)[0]).ToArray();
+            return string.Join(",", Data("SELECT name FROM sqlite_master WHERE type = 'table'", null).Select(r => ((object[])r)[0]));
         }
 
         public object AS_GetParams(string ProviderName, ref object OwnerData)
