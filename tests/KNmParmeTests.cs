@@ -148,12 +148,12 @@ public class KNmParmeTests : IClassFixture<ServerFixture>
         try
         {
             KNmParme client = Login(idlePort.ToString());
-            Thread.Sleep(1500);
+            Thread.Sleep(2500);
             Assert.Equal(new object[] { new object[] { 1L } },
                 client.AS_GetRecords("", -1, out int count, 0, "SELECT 1", ref noParams, ref owner));
-            Thread.Sleep(1500);
+            Thread.Sleep(2500);
             Assert.Equal(0, client.EjecutarSQL(new object[] { "SELECT 1" }, out object rows, out string error));
-            Thread.Sleep(1500);
+            Thread.Sleep(2500);
             Assert.Contains("inactividad", Assert.Throws<COMException>(() => client.BuscarFechaServidor()).Message);
             Assert.Contains("inactividad", Assert.Throws<COMException>(() => client.Generic(new object[] { 1L }, out rows)).Message);
             client.Dispose();
