@@ -7,12 +7,10 @@ namespace KactusDiscovery
     /// </summary>
     public class ServiceWrapper<T>
     {
-        private readonly ChannelFactory<T> factory;
-
         public ServiceWrapper(string host, string port)
         {
             NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
-            factory = new ChannelFactory<T>(binding, new EndpointAddress("net.tcp://" + host + ":" + port + "/" + typeof(T).Name));
+            ChannelFactory<T> factory = new ChannelFactory<T>(binding, new EndpointAddress("net.tcp://" + host + ":" + port + "/" + typeof(T).Name));
             Channel = factory.CreateChannel();
         }
 

@@ -105,12 +105,10 @@ namespace AppServer
                         Message request = encoder.ReadMessage(new ArraySegment<byte>(Read(stream, ReadSize(stream))), buffers);
                         ArraySegment<byte> reply = encoder.WriteMessage(Dispatch(service, request), int.MaxValue, buffers);
                         stream.WriteByte(0x06);
-                        for (uint size = (uint)reply.Count; ; size >>= 7)
-                        {
-                            stream.WriteByte((byte)(size < 0x80 ? size : (size & 0x7F) | 0x80));
-                            if (size < 0x80)
-                                break;
-                        }
+                        uint size = (uint)reply.Count;
+                        for (; size >= 0x80; size >>= 7)
+                            stream.WriteByte((byte)(size | 0x80));
+                        stream.WriteByte((byte)size);
                         stream.Write(reply.Array, reply.Offset, reply.Count);
                     }
                     if (record == 0x07)
