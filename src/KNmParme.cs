@@ -17,7 +17,7 @@ namespace KNmParmeBD
     public class KNmParme : IKNmParme, Midas.IAppServer, IDisposable
     {
         /// <summary>
-        /// Channel to the session-mode service contract. It is replaced, never closed, each time
+        /// Channel to the session-mode service contract. It is aborted and replaced each time
         /// InicializaServer reconnects.
         /// </summary>
         private IKNmParmeWCF com=null;
@@ -56,12 +56,14 @@ namespace KNmParmeBD
 
         /// <summary>
         /// Stores both values so that a reconnect can recreate the same channel, then opens a new
-        /// one. Any earlier channel is dropped without being closed.
+        /// one. Any earlier channel is aborted first.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (this.com != null)
+                ((IClientChannel)this.com).Abort();
             this.com = new ServiceWrapper<IKNmParmeWCF>(valueA, valueB).Channel;
         }
 
@@ -324,19 +326,17 @@ namespace KNmParmeBD
             }
             catch (System.ServiceModel.CommunicationException ex)
             {
-                // Connection failures return 0 with the message in p_txtError rather than
-                // throwing. Because InicializaServer treats only 1 as an error, a reconnect whose
-                // login cannot reach the service does not throw there; the retried call that
-                // follows fails instead.
+                // Connection failures return 1 with the message in p_txtError rather than
+                // throwing, so InicializaServer raises them as a failed login.
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return 1;
             }
             catch (TimeoutException ex)
             {
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return 1;
             }
             catch (Exception ex)
             {

@@ -66,7 +66,7 @@ public class KNmParmeTests : IClassFixture<ServerFixture>
 
         KNmParme unreachable = new KNmParme();
         unreachable.Set_Appserver("localhost", ServerFixture.FreePort().ToString());
-        Assert.Equal(0, unreachable.ProgramLogin(new object[] { "ana", "clave" }, out _, out error));
+        Assert.Equal(1, unreachable.ProgramLogin(new object[] { "ana", "clave" }, out _, out error));
         Assert.Contains("localhost", error);
     }
 
