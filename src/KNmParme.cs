@@ -28,8 +28,8 @@ namespace KNmParmeBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
         /// <summary>
         /// Appended to the exception type name when a timeout or communication failure is reported
         /// instead of retried, so the caller sees a session-expired message.
@@ -47,7 +47,7 @@ namespace KNmParmeBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             // If ProgramLogin has never run, the stored input is null and the login sends a null
             // array.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
@@ -55,16 +55,16 @@ namespace KNmParmeBD
         }
 
         /// <summary>
-        /// Stores both values so that a reconnect can recreate the same channel, then opens a new
+        /// Stores the host and port so that a reconnect can recreate the same channel, then opens a new
         /// one. Any earlier channel is aborted first.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
             if (this.com != null)
                 ((IClientChannel)this.com).Abort();
-            this.com = new ServiceWrapper<IKNmParmeWCF>(valueA, valueB).Channel;
+            this.com = new ServiceWrapper<IKNmParmeWCF>(host, port).Channel;
         }
 
         /// <summary>
