@@ -55,8 +55,8 @@ namespace KNmParmeBD
         }
 
         /// <summary>
-        /// Stores the host and port so that a reconnect can recreate the same channel, then opens a new
-        /// one. Any earlier channel is aborted first.
+        /// Stores the host and port so that a reconnect can recreate the same channel, then opens a
+        /// new one. Any earlier channel is aborted first.
         /// </summary>
         public void Set_Appserver(string host, string port)
         {
@@ -123,9 +123,7 @@ namespace KNmParmeBD
                 Params = "";
 
             object[] arrParams;
-            // The DBNull check here can never fail, because DBNull has already been replaced with
-            // an empty string above.
-            if (Params is object[] && !(Params is System.DBNull))
+            if (Params is object[])
                 arrParams = (object[])Params;
             else
             {
@@ -461,12 +459,10 @@ namespace KNmParmeBD
 
         public int GenerarRMT(object pDataIN)
         {
-           
             try
             {
                 object[] arrIN = (object[])pDataIN;
-                int ret=this.com.GenerarRMT(arrIN);
-               return ret;
+                return this.com.GenerarRMT(arrIN);
             }
             catch (FaultException ex)
             {
